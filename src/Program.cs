@@ -1,10 +1,12 @@
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using NLog;
 using NLog.Web;
 using PROXY.Service;
 using System;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 
 namespace PROXY
 {

@@ -17,7 +17,7 @@ namespace PROXY.Model {
         private OperationalState m_OperationalState = OperationalState.Checking;        
         private const int MaxRequests = 15;
         /// <summary>
-        /// Newest entry first; trimming only happens while the state is Working.
+        /// Newest entry first, at most MaxRequests entries.
         /// </summary>
         private readonly List<string> m_RequestsLog;
 
@@ -78,13 +78,12 @@ namespace PROXY.Model {
         public string? Version { get; }
 
         /// <summary>
-        /// Adds the entry at the front. Trimming runs only in the Working state and removes at
-        /// index MaxRequests - 1, so while Working the list settles at MaxRequests + 1 entries
-        /// before the insert (16 then 17 after), and in any other state it grows without limit.
+        /// Adds the entry at the front and drops the oldest, so the newest MaxRequests entries stay
+        /// in every state.
         /// </summary>
         public void AddRequestLog(string log) {
-            while (m_RequestsLog.Count > MaxRequests && m_OperationalState == OperationalState.Working) {
-                m_RequestsLog.RemoveAt(MaxRequests - 1);
+            while (m_RequestsLog.Count >= MaxRequests) {
+                m_RequestsLog.RemoveAt(m_RequestsLog.Count - 1);
             }
             m_RequestsLog.Insert(0, log);
         }        

@@ -10,14 +10,13 @@ namespace PROXY.Model {
     public class LicenseProvider {
 
         /// <summary>
-        /// Starts as NoLicense yet with the success symbol and style; these only match the state
-        /// after SetLicenseState has been called.
+        /// Starts as NoLicense with its own symbol and style.
         /// </summary>
         public LicenseProvider() {
             LicenseState = LicenseState.NoLicense;
             LicenseInfo = "";
-            LicenseInfoSymbol = "fas fa-check-circle";
-            LicenseInfoStyle = "text-success";
+            LicenseInfoSymbol = "fas fa-times-circle";
+            LicenseInfoStyle = "text-danger";
             // The computer ID is the machine name, fixed for the lifetime of this object.
             ComputerId = Environment.MachineName;
             OrderLink = string.Empty;

@@ -1,0 +1,12 @@
+namespace PROXY.Enums {
+
+    /// <summary>
+    /// The states of the licence
+    /// </summary>
+    public enum LicenseState {
+        NoLicense,
+        FailedToActivate,
+        TrialLicense,
+        PermanentLicense
+    }
+}
