@@ -1,6 +1,8 @@
 using PROXY.Enums;
 using PROXY.Interfaces;
 using PROXY.Model;
+using PROXY.Resources;
+using PROXY.Stubs;
 using System;
 using System.Globalization;
 using System.IO;
@@ -24,6 +26,7 @@ namespace PROXY.Infrastructure
             ApplyLogLevel();
             ProxyState = new BroadcastProxyState();
             LicenseProvider = new LicenseProvider();
+            LicenseProvider.SetLicenseState(LicenseState.NoLicense, CommonResources.LicenseNoLicense);
         }
 
         public NetmanConfig Config { get; }
@@ -57,6 +60,14 @@ namespace PROXY.Infrastructure
             }
 
             return changes;
+        }
+
+        public void ActivateLicense(string activationKey, string computerKey)
+        {
+            LicenseProvider.ActivationKey = activationKey;
+            LicenseProvider.ComputerKey = computerKey;
+            LicenseState state = LicenseServer.Activate(LicenseProvider.ComputerId, activationKey, computerKey, out string licenseInfo);
+            LicenseProvider.SetLicenseState(state, licenseInfo);
         }
 
         private void ApplyCulture()

@@ -18,5 +18,10 @@ namespace PROXY.Interfaces
         /// Takes over the changed values of the new config, saves and applies them
         /// </summary>
         ConfigChangeType UpdateConfig(NetmanConfig newConfig);
+
+        /// <summary>
+        /// Stores the keys and asks the licence server to activate this computer with them
+        /// </summary>
+        void ActivateLicense(string activationKey, string computerKey);
     }
 }

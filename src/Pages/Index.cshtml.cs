@@ -19,6 +19,8 @@ namespace PROXY.Pages
 
         public BroadcastProxyState ProxyState { get { return m_Infrastructure.ProxyState; } }
 
+        public LicenseProvider License { get { return m_Infrastructure.LicenseProvider; } }
+
         [BindProperty]
         public NetmanConfig Config { get; set; }
 
@@ -39,6 +41,16 @@ namespace PROXY.Pages
                 m_Infrastructure.UpdateConfig(Config);
                 Changed = true;
             }
+        }
+
+        /// <summary>
+        /// The configuration form is not posted here, so the page shows the current config
+        /// </summary>
+        public void OnPostActivate(string activationKey, string computerKey)
+        {
+            Config = m_Infrastructure.Config;
+            m_Infrastructure.ActivateLicense(activationKey, computerKey);
+            Changed = true;
         }
     }
 }
