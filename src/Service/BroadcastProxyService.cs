@@ -89,9 +89,13 @@ namespace PROXY.Service
             else
             {
                 string version = await AskTarget("version", stoppingToken);
-                proxyState.OperationalState = version == null ? OperationalState.TargetNotReachable : OperationalState.Working;
-                if (version != null)
+                if (version == null)
                 {
+                    proxyState.OperationalState = OperationalState.TargetNotReachable;
+                }
+                else
+                {
+                    proxyState.OperationalState = OperationalState.Working;
                     proxyState.TargetNetmanVersion = version;
                 }
             }
