@@ -19,8 +19,8 @@ namespace PROXY.Service
         private readonly ILogger<Broadcaster> m_Logger;
         private readonly NetworkInformation m_NetworkInformation;
         private object m_Guard = new object();
-        private UdpClient[] m_Clients;
-        private List<Task<UdpReceiveResult>> m_ReceiverTaskList;
+        private UdpClient[] m_Clients = new UdpClient[0];
+        private List<Task<UdpReceiveResult>> m_ReceiverTaskList = new List<Task<UdpReceiveResult>>();
 
         public Broadcaster(ILogger<Broadcaster> logger, NetworkInformation networkInformation)
         {
@@ -60,7 +60,7 @@ namespace PROXY.Service
 
             var receiverTask = await Task.WhenAny(m_ReceiverTaskList);
 
-            m_Logger.LogDebug($"Broadcaster.ReceiveAny: completed {receiverTask.Id} on {receiverTask.Result.RemoteEndPoint}, status {receiverTask.Status}");
+            m_Logger.LogDebug($"Broadcaster.ReceiveAny: completed {receiverTask.Id} on {(receiverTask.IsCompletedSuccessfully ? receiverTask.Result.RemoteEndPoint : null)}, status {receiverTask.Status}");
 
             // find which client received results...
             int clientIndex;
@@ -151,7 +151,8 @@ namespace PROXY.Service
                             client.Dispose();
                         }
 
-                        m_Clients = null;
+                        m_Clients = new UdpClient[0];
+                        m_ReceiverTaskList = new List<Task<UdpReceiveResult>>();
                     }
 
                     m_Logger.LogDebug($"Broadcaster.UpdateReceiver: Creating new receiver and receiver tasks");
