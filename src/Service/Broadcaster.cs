@@ -93,7 +93,7 @@ namespace PROXY.Service
             try
             {
                 var data = Encoding.ASCII.GetBytes(message);
-                var passthroughDestination = new IPEndPoint(IPAddress.Loopback, 23232);
+                var passthroughDestination = new IPEndPoint(IPAddress.Loopback, NetworkInformation.NetmanPort);
 
                 lock (m_Guard)
                 {
